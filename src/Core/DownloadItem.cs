@@ -48,7 +48,7 @@ namespace DraneRia.Core
 
         public void Download()
         {
-            _downloadHandler.Download(DownloadData, State);
+            _downloadHandler.Download(DownloadData, State, CancellationTokenSource.Token);
         }
 
         public void DownloadAsync()
