@@ -38,7 +38,7 @@ namespace DraneRia.Tests
             probe.Stop();
             _listener.Prefixes.Add(Url);
             _listener.Start();
-            new Thread(Listen) { IsBackground = true }.Start();
+            Listen();
         }
 
         public Uri Add(string path, byte[] content)
@@ -54,16 +54,20 @@ namespace DraneRia.Tests
             return bytes;
         }
 
-        private void Listen()
+        private async void Listen()
         {
-            while (_listener.IsListening)
+            while (true)
             {
+                HttpListenerContext context;
                 try
                 {
-                    var context = _listener.GetContext();
-                    Task.Run(() => Answer(context));
+                    context = await _listener.GetContextAsync();
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    return;
+                }
+                var answer = Task.Run(() => Answer(context));
             }
         }
 
