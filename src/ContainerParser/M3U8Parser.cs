@@ -10,10 +10,10 @@ namespace DraneRia.ContainerParser
     {
         public List<string> Parse(string path)
         {
-            // Comma is a separator, so a tag's trailing title text after a comma becomes its own
-            // entry unless it starts with "#".
+            // Entries are the non-empty lines that don't start with "#", so a tag's title after
+            // its comma stays part of the tag.
             return ZlpIOHelper.ReadAllText(path)
-                .Split(new[] { '\n', '\r', ',' })
+                .Split(new[] { '\n', '\r' })
                 .Where(p => !p.StartsWith("#") && !p.Equals(string.Empty))
                 .ToList();
         }
