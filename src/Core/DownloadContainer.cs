@@ -27,6 +27,7 @@ namespace DraneRia.Core
         private Uri _parentUrl { get; set; }
 
         private volatile bool _finishingFile;
+        [DataMember]
         private readonly object _finishingLock = new object();
         public DownloadContainer(IContainerParser parser, Uri url, string finalFilename, string fileDirectory)
         {
@@ -45,6 +46,13 @@ namespace DraneRia.Core
             // Item 0 is always the playlist itself; it is skipped when joining segments.
             var downloadData = new DownloadItemData(url, fileDirectory, true);
             DownloadItems.Add(new DownloadItem(downloadData));
+        }
+
+        [OnDeserialized]
+        void AfterDeserilisation(StreamingContext context)
+        {
+            // Event subscriptions are not serialized, so the constructor's one is made again.
+            Stopped += DownloadContainer_Stopped;
         }
 
         private void DownloadContainer_Stopped(IDownloadItem sender, EventArgs e)

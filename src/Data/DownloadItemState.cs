@@ -14,7 +14,7 @@ namespace DraneRia.Data
     [DataContractAttribute]
     public class DownloadItemState : INotifyPropertyChanged
     {
-        [EnumMember]
+        [DataMemberAttribute]
         private DownloadState _state;
 
         [DataMemberAttribute]
