@@ -241,9 +241,6 @@ namespace DraneRia.ProtocolHandler
                 }
             }
 
-            // Set content size
-            state.ContentSize = infoWebResponse.ContentLength;
-
             // Check what is already downloaded...
 
             DownloadFileHandler downloadFileHandler = downloadData.GetFileHandler();
@@ -272,6 +269,10 @@ namespace DraneRia.ProtocolHandler
                     state.DownloadedBytes = downloadFileHandler.GetAlreadyDownloadedSize();
                 }
             }
+
+            // Set content size
+            // (only now, as IsSameFile compares the new size with the one stored in state)
+            state.ContentSize = infoWebResponse.ContentLength;
 
             // close and abort unused connection
             
