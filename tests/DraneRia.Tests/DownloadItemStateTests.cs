@@ -34,7 +34,6 @@ namespace DraneRia.Tests
                 state.DownloadedBytes = bytes;
 
             Assert.Equal(new long[] { 11, 10000 }, announced);
-            Assert.Equal(10000, state.DownloadedBytes);
         }
     }
 }

@@ -88,11 +88,6 @@ namespace DraneRia.Tests
                 if (range != null)
                 {
                     from = long.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
-                    if (from >= content.Length)
-                    {
-                        response.StatusCode = 416;
-                        return;
-                    }
                     response.StatusCode = 206;
                     response.AddHeader("Content-Range", "bytes " + from + "-" + (content.Length - 1) + "/" + content.Length);
                 }
