@@ -33,21 +33,22 @@ namespace DraneRia.FileHandler
         }
 
         /// <summary>
-        /// Destination length if it exists, else part length, else 0.
+        /// Part length if it exists, else destination length, else 0, as the destination stays
+        /// empty until the part file replaces it.
         /// </summary>
         public long FileSize
         {
             get
             {
                 long fileSize = 0;
-                if (ZlpIOHelper.FileExists(_whileDownloadingDestinationPath) == true)
-                {
-                    fileSize = new ZlpFileInfo(_whileDownloadingDestinationPath).Length;
-                }
-
                 if (ZlpIOHelper.FileExists(_destinationPath) == true)
                 {
                     fileSize = new ZlpFileInfo(_destinationPath).Length;
+                }
+
+                if (ZlpIOHelper.FileExists(_whileDownloadingDestinationPath) == true)
+                {
+                    fileSize = new ZlpFileInfo(_whileDownloadingDestinationPath).Length;
                 }
 
                 return fileSize;
@@ -137,18 +138,19 @@ namespace DraneRia.FileHandler
         }
 
         /// <summary>
-        /// Prefers the destination file over the part file; 0 when neither exists.
+        /// Prefers the part file over the destination, which stays empty until the part file
+        /// replaces it; 0 when neither exists.
         /// </summary>
         public long GetAlreadyDownloadedSize()
         {
             string filePath = null;
-            if (ZlpIOHelper.FileExists(_destinationPath))
-            {
-                filePath = _destinationPath;
-            }
-            else if (ZlpIOHelper.FileExists(_whileDownloadingDestinationPath))
+            if (ZlpIOHelper.FileExists(_whileDownloadingDestinationPath))
             {
                 filePath = _whileDownloadingDestinationPath;
+            }
+            else if (ZlpIOHelper.FileExists(_destinationPath))
+            {
+                filePath = _destinationPath;
             }
 
             if (filePath == null)
@@ -161,7 +163,7 @@ namespace DraneRia.FileHandler
 
         public bool IsFinished(DownloadItemState state)
         {
-            return (ZlpIOHelper.FileExists(_destinationPath) == true ||
+            return ((ZlpIOHelper.FileExists(_destinationPath) == true && !ZlpIOHelper.FileExists(_whileDownloadingDestinationPath)) ||
                     state.ContentSize == state.DownloadedBytes);
         }
 
@@ -296,19 +298,19 @@ namespace DraneRia.FileHandler
         }
 
         /// <summary>
-        /// Checks the destination first; a zero-length file counts as not started.
+        /// Checks the part file first; a zero-length file counts as not started.
         /// </summary>
         public bool IsAlreadyStarted()
         {
             var tmpPath = String.Empty;
 
-            if (ZlpIOHelper.FileExists(_destinationPath))
-            {
-                tmpPath = _destinationPath;
-            }
-            else if (ZlpIOHelper.FileExists(_whileDownloadingDestinationPath))
+            if (ZlpIOHelper.FileExists(_whileDownloadingDestinationPath))
             {
                 tmpPath = _whileDownloadingDestinationPath;
+            }
+            else if (ZlpIOHelper.FileExists(_destinationPath))
+            {
+                tmpPath = _destinationPath;
             }
             else { return false; }
 

@@ -49,8 +49,8 @@ namespace DraneRia.FileHandler
         }
 
         /// <summary>
-        /// Opens the existing file first and creates a new one only if that throws. FileShare.Write
-        /// lets other writers open the file too.
+        /// Opens the existing file first, to write after its data, and creates a new one only if
+        /// that throws. FileShare.Write lets other writers open the file too.
         /// </summary>
         private void Open(string fileName)
         {
@@ -67,6 +67,7 @@ namespace DraneRia.FileHandler
                     ZetaLongPaths.Native.FileAccess.GenericWrite, ZetaLongPaths.Native.FileShare.Write);
             }
             _fileStream = new FileStream(handle, FileAccess.Write);
+            _fileStream.Seek(0, SeekOrigin.End);
         }
     }
 }

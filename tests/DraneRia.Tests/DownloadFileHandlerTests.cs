@@ -1,4 +1,5 @@
 using System.IO;
+using DraneRia.Data;
 using DraneRia.FileHandler;
 using Xunit;
 
@@ -23,13 +24,17 @@ namespace DraneRia.Tests
         }
 
         [Fact]
-        public void FinishedFileMovesToANewPath()
+        public void PartFileCountsUntilFinishedAndTheFinishedFileMovesToANewPath()
         {
             using (var folder = new TempFolder())
             {
                 var handler = new DownloadFileHandler(folder.Path, "file.bin", true);
+                var state = new DownloadItemState { ContentSize = 4 };
+                Assert.False(handler.IsFinished(state));
                 File.WriteAllText(folder["file.bin.part"], "data");
+                Assert.Equal(4, handler.FileSize);
                 handler.FinishDownloadFile();
+                Assert.True(handler.IsFinished(state));
 
                 handler.MoveDownloadFile(folder["moved.bin"]);
 
