@@ -75,13 +75,13 @@ namespace DraneRia.ProtocolHandler
         /// <param name="cancelToken">Cancels the download process.</param>
         public void Download(DownloadItemData downloadData, DownloadItemState state, CancellationToken cancelToken)
         {
-            AddToConnectionLimit(downloadData.DownloadLocation, 1);
-
             state.State = DownloadState.Connecting;
             int errorCounter = 0;
             HttpWebResponse response = null;
             do
             {
+                // Raised on every pass, as the finally below lowers it on every pass.
+                AddToConnectionLimit(downloadData.DownloadLocation, 1);
                 try
                 {
                     // The slot is taken inside the retry loop and released in the finally below,
@@ -257,6 +257,7 @@ namespace DraneRia.ProtocolHandler
                         state.State = DownloadState.Finished;
                         // Sync
                         state.DownloadedBytes = downloadFileHandler.FileSize;
+                        infoWebResponse.Close();
                         return null;
                     }
                 }
@@ -309,11 +310,12 @@ namespace DraneRia.ProtocolHandler
                         {
                             FinishDownload(downloadFileHandler, state);
                             webRequest.Abort();
-                            infoWebResponse.Close();
+                            rangeErrorResponse.Close();
                             return null;
                         }
 
                     }
+                    rangeErrorResponse?.Close();
                     throw;
                 }
             }

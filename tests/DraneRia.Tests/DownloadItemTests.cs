@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using DraneRia.Core;
@@ -82,15 +83,18 @@ namespace DraneRia.Tests
         }
 
         [Fact]
-        public void NotFoundEndsInErrorAfterMaxErrorsTriesAndAnHtmlAnswerInNotFound()
+        public void NotFoundEndsInErrorAfterMaxErrorsTriesGivingBackItsConnectionsAndAnHtmlAnswerInNotFound()
         {
             using (var server = new TestServer())
             using (var folder = new TempFolder())
             {
+                var servicePoint = ServicePointManager.FindServicePoint(new Uri(server.Url));
+                servicePoint.ConnectionLimit = 10;
                 var missing = new DownloadItem(new DownloadItemData(new Uri(server.Url + "missing.bin"), folder.Path));
                 missing.Download();
                 Assert.Equal(DownloadState.Error, missing.State.State);
                 Assert.Equal(HttpHandlerSettings.Instance.MaxErrors, server.Requests.Count(p => p.StartsWith("HEAD /missing.bin")));
+                Assert.Equal(10, servicePoint.ConnectionLimit);
 
                 server.OnRespond = r => r.ContentType = "text/html";
                 var page = new DownloadItem(new DownloadItemData(server.Add("page.bin", TestServer.RandomBytes(1000)), folder.Path));
@@ -124,12 +128,14 @@ namespace DraneRia.Tests
                 });
                 item.StopAndWait((int)TimeSpan.FromMinutes(2).TotalMilliseconds);
                 Assert.Equal(DownloadState.Stopped, item.State.State);
-                Assert.NotEqual(content.Length, item.State.DownloadedBytes);
+                var stoppedAt = item.State.DownloadedBytes;
+                Assert.NotEqual(content.Length, stoppedAt);
 
                 Wait.Until(() => stops == 1);
                 item.DownloadAsync();
                 Wait.Until(() => stops == 2);
                 Assert.Equal(DownloadState.Finished, item.State.State);
+                Assert.Equal("GET /slow.bin bytes=" + stoppedAt + "-", server.Requests.Last());
                 Assert.Equal(content, File.ReadAllBytes(folder["slow.bin"]));
 
                 item.ResetStoppedDownload();
