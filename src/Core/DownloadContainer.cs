@@ -57,9 +57,8 @@ namespace DraneRia.Core
 
         private void DownloadContainer_Stopped(IDownloadItem sender, EventArgs e)
         {
-            // Only the playlist exists yet, so this stop means it finished; parse it and queue
-            // segments. A failed playlist download is parsed too.
-            if (DownloadItems.Count == 1)
+            // Only the playlist exists yet; once it has finished, parse it and queue segments.
+            if (DownloadItems.Count == 1 && DownloadItems[0].State.State == DownloadState.Finished)
             {
                 _containerParser.Parse(DownloadItems[0].DownloadData.FileDestination).ForEach(
                     p => Add(new Uri(_parentUrl, p), _fileDirectory));
