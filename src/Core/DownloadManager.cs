@@ -67,7 +67,7 @@ namespace DraneRia.Core
 
                     // Overall state is the lowest enum value among items, e.g. one Downloading (2)
                     // and one Finished gives Downloading.
-                    var state = items.Select(p => p.State.State).OrderBy(p => (int)p).First();
+                    var state = items.Select(p => p.State.State).OrderBy(p => p).First();
 
                     var activeItems = items.Where(p => p.State.State == DownloadState.Connecting || p.State.State == DownloadState.Downloading);
 

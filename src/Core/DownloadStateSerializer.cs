@@ -31,13 +31,10 @@ namespace DraneRia.Core
 
         public static IDownloadItem Deserialize(string fileName)
         {
-            IDownloadItem result = null;
             // Default quotas limit reader sizes, so very large queues may fail to load.
             using (var stream = new FileStream(fileName, FileMode.Open))
             using (var reader = XmlDictionaryReader.CreateTextReader(stream, new XmlDictionaryReaderQuotas()))
-                result = (IDownloadItem)(new DataContractSerializer(typeof(IDownloadItem), _typeList).ReadObject(reader, true));
-
-            return result;
+                return (IDownloadItem)new DataContractSerializer(typeof(IDownloadItem), _typeList).ReadObject(reader, true);
         }
     }
 }

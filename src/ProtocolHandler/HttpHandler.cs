@@ -56,9 +56,7 @@ namespace DraneRia.ProtocolHandler
         /// </summary>
         bool IsSameFile(DownloadItemState state, HttpWebResponse response)
         {
-            var contentSize = response.ContentLength;
-
-            if (state.ContentSize == contentSize)
+            if (state.ContentSize == response.ContentLength)
             {
                 return true;
             }

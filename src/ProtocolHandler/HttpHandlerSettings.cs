@@ -39,10 +39,7 @@ namespace DraneRia.ProtocolHandler
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             KeepAlive = true;
             CookieContainer = new CookieContainer();
-            Proxy = null;
-            // The system proxy replaces the null set just above.
-            var systemProxy = WebRequest.GetSystemWebProxy();
-            Proxy = systemProxy;
+            Proxy = WebRequest.GetSystemWebProxy();
             TimeoutBetweenErrors = 2000;
 
             // Also the semaphore count, which HttpHandler reads in its constructor, so changes
