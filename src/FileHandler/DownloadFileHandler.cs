@@ -59,7 +59,7 @@ namespace DraneRia.FileHandler
         /// Static, so all handlers in the process pick names, create files and delete files one at
         /// a time.
         /// </summary>
-        private static readonly object CreateFileHandler = new object();
+        private static readonly object _createFileLock = new object();
 
         private readonly string _whileDownloadingExtension = ".part";
 
@@ -96,7 +96,7 @@ namespace DraneRia.FileHandler
             _destinationPath = destinationPath;
             _whileDownloadingDestinationPath = _destinationPath + _whileDownloadingExtension;
 
-            lock (CreateFileHandler)
+            lock (_createFileLock)
             {
                 if (ZlpIOHelper.FileExists(_destinationPath) || ZlpIOHelper.FileExists(_whileDownloadingDestinationPath))
                 {
@@ -173,7 +173,7 @@ namespace DraneRia.FileHandler
         public void ResetFile()
         {
             ThrowExceptionIfFileWriterOpen();
-            lock (CreateFileHandler)
+            lock (_createFileLock)
             {
                 if (ZlpIOHelper.FileExists(_destinationPath))
                     ZlpIOHelper.DeleteFile(_destinationPath);
@@ -221,7 +221,7 @@ namespace DraneRia.FileHandler
         {
             ThrowExceptionIfFileWriterOpen();
 
-            lock (CreateFileHandler)
+            lock (_createFileLock)
             {
                 if (new ZlpFileInfo(_destinationPath).Length == 0)
                 {
